@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using Jaldalix.CarefitPro.Common;
+
+public class WifiTypeModel
+{
+    public string WifiType { get; set; }
+
+    public WifiTypeModel() { }
+}
+namespace Jaldalix.CarefitPro.Common.ViewModels
+{
+    
+
+    public class Get_Wifi_Config
+    {
+        /// <summary>
+        /// Returns one entry per Wi-Fi security option for the given unit version, in display
+        /// order; any version other than 2, 3 or 4 yields an empty list rather than an error.
+        /// </summary>
+        public List<WifiTypeModel> AddWifiToList(int ccu_version)
+        {
+            List<string> wifi_output = new List<string>();
+            List<WifiTypeModel> wifi_input = new List<WifiTypeModel>();
+
+           
+            if (ccu_version == 2)
+            {
+                wifi_output.Add("WPA2 PSK");
+            }
+            else if (ccu_version == 3)
+            {
+                wifi_output.Add("Wi-Fi Disabled");
+                wifi_output.Add("WPA2 PSK");
+            }
+            else if (ccu_version == 4)
+            {
+                wifi_output.Add("Wi-Fi Disabled");
+                wifi_output.Add("WPA2 PSK");
+                wifi_output.Add("WPA2 ENT MSCHAP");
+            }
+            else
+            {
+                wifi_output.Clear();
+            }
+
+            // Each option string is wrapped in its own model object so the list can be bound by
+            // property name.
+            for (int i = 0; i < wifi_output.Count; i++)
+            {
+                wifi_input.Add(GetWifiSelection(i, wifi_output));
+            }
+
+            return wifi_input;
+        }
+
+        private WifiTypeModel GetWifiSelection(int id, List<string> wifi_output)
+        {
+            return new WifiTypeModel()
+            {
+                WifiType = wifi_output[id]
+            };
+        }
+    }
+}
