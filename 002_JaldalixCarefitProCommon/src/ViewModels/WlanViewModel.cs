@@ -93,6 +93,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
         /// </summary>
         /// <param name="deviceService"></param>
         public WlanViewModel(DeviceService deviceService)
+            : base(deviceService)
         {
             _deviceService = deviceService;
 
@@ -736,7 +737,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
         public void GetStatus(HidDevice device)
         {
             // Writes straight into the backing field, so no Status change notification is raised.
-            _deviceService.ReadData(device, DeviceService.CommandType.ReadWifiStatus, out _status);
+            _deviceService.ReadData(device, DeviceService.CommandType.ReadWifiStatus, ref _status);
         }
 
         /// <summary>
