@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using HidSharp;
 using NLog;
 
@@ -11,6 +12,8 @@ namespace Jaldalix.CarefitPro.Common.Services
         private const int MaxFrameDataLength = 60;
         private const int DeviceResponseErrorCodeByteIndex = 1;
         private const int DeviceResponseCommandByteIndex = 1;
+        private const int DataOffset = 4;
+        private const int ReadTimeoutMs = 3000;
 
         public enum CommandType : byte
         {
@@ -97,6 +100,110 @@ namespace Jaldalix.CarefitPro.Common.Services
             }
         }
         
+        /// <summary>
+        /// Writes the text as its Latin1 bytes, the encoding the view models use.
+        /// </summary>
+        public bool WriteData(HidDevice device, CommandType command, string data)
+        {
+            return WriteDataRaw(device, command, enc.GetBytes(data));
+        }
+
+        /// <summary>
+        /// Sends the command with its data; the cart answers 0 at the error code byte on success.
+        /// </summary>
+        public bool WriteDataRaw(HidDevice device, CommandType command, byte[] data)
+        {
+            byte[] reply;
+            if (!Exchange(device, command, data, out reply))
+            {
+                return false;
+            }
+            if (reply[DeviceResponseErrorCodeByteIndex] != 0)
+            {
+                _logger.Error(string.Format("Write {0} failed with error code {1}", command, reply[DeviceResponseErrorCodeByteIndex]));
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the reply's data as Latin1 text. On a failed read the reply that came, if any, is
+        /// still given back.
+        /// </summary>
+        public bool ReadData(HidDevice device, CommandType command, ref string data)
+        {
+            byte[] rawData;
+            var result = ReadDataRaw(device, command, out rawData);
+            if (rawData != null)
+            {
+                data = enc.GetString(rawData);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Sends the command with no data; the read succeeded when the reply echoes the command.
+        /// The data are the reply's length bytes from the data field on, or null when no reply came.
+        /// </summary>
+        public bool ReadDataRaw(HidDevice device, CommandType command, out byte[] data)
+        {
+            data = null;
+            byte[] reply;
+            if (!Exchange(device, command, new byte[0], out reply))
+            {
+                return false;
+            }
+            var frame = ByteArrayToStructure<Frame>(reply);
+            data = reply.Skip(DataOffset).Take(frame.LengthLSB | frame.LengthMSB << 8).ToArray();
+            if (reply[DeviceResponseCommandByteIndex] != (byte)command)
+            {
+                _logger.Error(string.Format("Read {0} failed, the reply was for command {1}", command, reply[DeviceResponseCommandByteIndex]));
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// One exchange: one output report in the Frame layout, answered by one input report in
+        /// the same layout. No exception leaves here; a failure is logged and gives false.
+        /// </summary>
+        private bool Exchange(HidDevice device, CommandType command, byte[] data, out byte[] reply)
+        {
+            reply = null;
+            if (data.Length > MaxFrameDataLength)
+            {
+                _logger.Error(string.Format("Data for {0} is {1} bytes, more than {2}", command, data.Length, MaxFrameDataLength));
+                return false;
+            }
+            var report = StructureToByteArray(new Frame
+            {
+                ReportId = 0,
+                Command = (byte)command,
+                LengthLSB = (byte)data.Length,
+                LengthMSB = (byte)(data.Length >> 8)
+            });
+            Array.Copy(data, 0, report, DataOffset, data.Length);
+
+            lock (_lockObject)
+            {
+                try
+                {
+                    using (var stream = device.Open())
+                    {
+                        stream.ReadTimeout = ReadTimeoutMs;
+                        stream.Write(report);
+                        reply = stream.Read();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, string.Format("HID exchange of {0} with '{1}' failed", command, device));
+                    return false;
+                }
+            }
+            return true;
+        }
+
         private byte[] StructureToByteArray<T>(T obj)
         {
             var length = Marshal.SizeOf(obj);
@@ -139,5 +246,6 @@ namespace Jaldalix.CarefitPro.Common.Services
         }
         private readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private readonly object _lockObject = new object();
+        private static readonly Encoding enc = Encoding.GetEncoding("Latin1");
     }
 }
