@@ -145,7 +145,7 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
             {
                 totalCount = 3;
             }
-            else if (command.Equals(DeviceService.CommandType.WlanCurrentStatus_ssid))
+            else if (command.Equals(DeviceService.CommandType.ReadWifiEntSSID))
             {
                 totalCount = 12;
             }
@@ -157,7 +157,7 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
                 try
                 {
                     //try to read the wifi status
-                    if (!DeviceService.ReadData(_deviceConnectionViewModel.Device, DeviceService.CommandType.WlanResult, ref readResult))
+                    if (!DeviceService.ReadData(_deviceConnectionViewModel.Device, DeviceService.CommandType.ReadWifiStatus, ref readResult))
                     {
                         WifiStatus = "Unable to check current Wi-Fi status";
                         // Setting the field and raising by expression yields the same notification
@@ -166,15 +166,15 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
                         RaisePropertyChanged(() => WifiStatusState);
                         return false;
                     }
-                    // A WlanResult of "1" means connected. Any other value is treated as not yet
+                    // A ReadWifiStatus of "1" means connected. Any other value is treated as not yet
                     // known and is read again.
                     if (readResult.Equals("1"))
                     {
                         byte[] wifiStatus;
                         DeviceService.ReadDataRaw(_deviceConnectionViewModel.Device,
                         command, out wifiStatus);
-                        // The command passed in decides which detail is shown: WlanCurrentStatus
-                        // or WlanCurrentStatus_ssid.
+                        // The command passed in decides which detail is shown: ReadWifiSSID
+                        // or ReadWifiEntSSID.
                         WifiStatusDetails = "Device connected to: " + enc.GetString(wifiStatus);
                         WifiStatus = WifiStatusDetails;
                         _logger.Info($"Read Wi-Fi Status {WifiStatusDetails}");
@@ -226,7 +226,7 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
             // as it was.
             var value = 0;
             string MessageResult = null;
-            var results = DeviceService.ReadData(_deviceConnectionViewModel.Device, DeviceService.CommandType.WlanMode, ref MessageResult);
+            var results = DeviceService.ReadData(_deviceConnectionViewModel.Device, DeviceService.CommandType.ReadWifiConfigMode, ref MessageResult);
 
             if (results)
             {
@@ -244,10 +244,10 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
                     RaisePropertyChanged(() => WifiStatusState);
                     break;
                 case 3:
-                    await ReadCurrentStatus(DeviceService.CommandType.WlanCurrentStatus, onStartup);
+                    await ReadCurrentStatus(DeviceService.CommandType.ReadWifiSSID, onStartup);
                     break;
                 case 4:
-                    await ReadCurrentStatus(DeviceService.CommandType.WlanCurrentStatus_ssid, onStartup);
+                    await ReadCurrentStatus(DeviceService.CommandType.ReadWifiEntSSID, onStartup);
                     break;
             }
             // Always true, whatever mode was read.
@@ -257,7 +257,7 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
         private void ReadGoogleEnv()
         {            
             var x = DeviceService.ReadDataRaw(_deviceConnectionViewModel.Device,
-            DeviceService.CommandType.GoogleEnvironment, out var GoogleEnv);
+            DeviceService.CommandType.ReadGoogleCloudEnv, out var GoogleEnv);
 
             if (x)
             {
@@ -303,7 +303,7 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
         private void ValidateCcuCommissioningCompatibility()
         {
             var x = DeviceService.ReadDataRaw(_deviceConnectionViewModel.Device,
-            DeviceService.CommandType.CcuComms, out var CommissioningVersion);
+            DeviceService.CommandType.ReadProtocolVersionCommissioning, out var CommissioningVersion);
 
             var wifi = new Get_Wifi_Config();
             if (x)
@@ -420,7 +420,7 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
             {
                 string readResult = null;
                 var x = DeviceService.ReadData(_deviceConnectionViewModel.Device,
-                                                                    DeviceService.CommandType.AssociationCodeRequest,
+                                                                    DeviceService.CommandType.ReadAssociationCode,
                                                                     ref readResult);
 
                 if (x)
