@@ -103,9 +103,10 @@ namespace CartDevice
                     break;
             }
 
-            reply[1] = data != null ? (byte)command : status;
+            reply[1] = status;
             if (data != null)
             {
+                reply[1] = (byte)command;
                 reply[2] = (byte)data.Length;
                 reply[3] = (byte)(data.Length >> 8);
                 Array.Copy(data, 0, reply, DataOffset, data.Length);
@@ -133,8 +134,8 @@ namespace CartDevice
                     return 0;
                 case Command.WriteResetWifi:
                     if (text != ResetWifiData) return ErrorCode;
-                    Connected = (Mode == "3" || Mode == "4") && !string.IsNullOrEmpty(Ssid)
-                        && !string.IsNullOrEmpty(Password) && (Mode == "3" || !string.IsNullOrEmpty(Username));
+                    Connected = !string.IsNullOrEmpty(Ssid) && !string.IsNullOrEmpty(Password)
+                        && (Mode == "3" || Mode == "4" && !string.IsNullOrEmpty(Username));
                     return 0;
                 default:
                     return ErrorCode;
