@@ -57,6 +57,10 @@ namespace Jaldalix.CarefitPro.Common.Tests
         [Fact]
         public void SecurityTypePicksSelectionCodeAndUsernameState()
         {
+            // A cleared selection before any type was chosen picks no code.
+            _viewModel.SelectedWifiType = null;
+            Assert.Equal(0, WriteMessagesSent());
+
             _viewModel.SelectedWifiType = new WifiTypeModel { WifiType = "WPA2 ENT MSCHAP" };
             Assert.True(_viewModel.UsernameEnabled);
 

@@ -504,7 +504,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
                     _selectedWifiType = value;
                     // Only this field is assigned, so no SecurityTypeString change notification is
                     // raised. On a null selection the previous string is kept, and it is still
-                    // null before the first selection, so the Equals checks below would throw.
+                    // null before the first selection, so none of the checks below match.
                     _securityTypeString = _selectedWifiType.WifiType.ToString();
                     Logger.Info("WiFi Type = '" + _selectedWifiType.WifiType.ToString() + "'");
                 }
@@ -518,7 +518,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
                 // The type string picks the selection code sent to the device: "1" disabled, "3"
                 // WPA2 PSK, "4" WPA2 enterprise. These codes are also used by CredentialsFilledIn
                 // and SaveWiFiSettings.
-                if (_securityTypeString.Equals("Wi-Fi Disabled"))
+                if (_securityTypeString == "Wi-Fi Disabled")
                 {
 
                     DisableWiFiExecute();
@@ -530,7 +530,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
                     _username = "";
                     RaisePropertyChanged(() => Username);
                 }
-                else if (_securityTypeString.Equals("WPA2 PSK"))
+                else if (_securityTypeString == "WPA2 PSK")
                 {
                     EnableWiFiExecute();
                     _usernameEnabled = false;
@@ -539,7 +539,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
                     WifiSelectionCode = "3";
                     RaisePropertyChanged(() => Username);
                 }
-                else if (_securityTypeString.Equals("WPA2 ENT MSCHAP"))
+                else if (_securityTypeString == "WPA2 ENT MSCHAP")
                 {
                     EnableWiFiExecute();
                     _usernameEnabled = true;
@@ -651,7 +651,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
         private void WriteCommandExecute()
         {
             // WifiSelectionCode is null until a security type has been selected, and
-            // CredentialsFilledIn calls Equals on it.
+            // CredentialsFilledIn then returns false.
             if(CredentialsFilledIn(WifiSelectionCode))
                 Messenger.Default.Send(new WlanWriteMessage());
         }
@@ -876,11 +876,11 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
         }
         private bool CredentialsFilledIn(string wifiSelection)
         {
-            if (wifiSelection.Equals("1"))
+            if (wifiSelection == "1")
             {
                 return true;
             }
-            if(wifiSelection.Equals("3"))
+            if(wifiSelection == "3")
             {
                 if(!string.IsNullOrEmpty(SSID) && !string.IsNullOrEmpty(Password))
                 {
@@ -892,7 +892,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
                     }
                 }
             }
-            if (wifiSelection.Equals("4"))
+            if (wifiSelection == "4")
             {
                 if (!string.IsNullOrEmpty(SSID) && !string.IsNullOrEmpty(Password) && !string.IsNullOrEmpty(Username))
                 {
