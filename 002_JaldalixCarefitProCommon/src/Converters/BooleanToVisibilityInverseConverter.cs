@@ -21,8 +21,8 @@ namespace Jaldalix.CarefitPro.Common.Converters
             Boolean bool_value;
 
             // Parsing the string form accepts a bool or the text "True"/"False". Anything else,
-            // including a parse failure, counts as false and so gives Visible.
-            Boolean.TryParse(value.ToString(), out bool_value);
+            // including null or a parse failure, counts as false and so gives Visible.
+            Boolean.TryParse(value?.ToString(), out bool_value);
 
             return _converter.Convert(!bool_value, targetType, parameter, culture);
         }

@@ -420,10 +420,10 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
                     {
                         PasswordState = StateEnum.Undefined;
                         PasswordErrorTextState = false;
+                        return "";
                     }
                 }
-                // Every path that gets here ends in Ok with no error text, even an empty visible
-                // password.
+                // Every path that gets here ends in Ok with no error text.
                 PasswordState = StateEnum.Ok;
                 PasswordErrorTextState = false;
                 return "";
@@ -577,11 +577,10 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
             {
                 _username = value;
                 Logger.Info("Username = '" + _username + "'");
-                // An empty value sets only UsernameState. No Username change is raised, so bound
-                // views are updated only by callers that raise it themselves.
                 if (string.IsNullOrEmpty(value))
                 {
                     UsernameState = StateEnum.Undefined;
+                    RaisePropertyChanged(() => Username);
                 }
                 else
                 {
@@ -674,14 +673,14 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
                 tmpWiFiList.Clear();
                 foreach (var wlanInterface in _client.Interfaces)
                 {
-                    wlanInterface.Scan();
-                    // Restarts the progress bar each time a scan is issued.
-                    Interlocked.Exchange(ref _scanProgressTickCounter, 0);
-                    Thread.Sleep(ScanWaitTimeMs);
-
-                    var bssNetworks = wlanInterface.GetAvailableNetworkList(0);
                     try
                     {
+                        wlanInterface.Scan();
+                        // Restarts the progress bar each time a scan is issued.
+                        Interlocked.Exchange(ref _scanProgressTickCounter, 0);
+                        Thread.Sleep(ScanWaitTimeMs);
+
+                        var bssNetworks = wlanInterface.GetAvailableNetworkList(0);
                         foreach (var network in bssNetworks)
                         {
                             var ssid = GetStringForSSID(network.dot11Ssid);
