@@ -256,10 +256,10 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
 
         private void ReadGoogleEnv()
         {            
-            var x = DeviceService.ReadDataRaw(_deviceConnectionViewModel.Device,
+            var readSuccess = DeviceService.ReadDataRaw(_deviceConnectionViewModel.Device,
             DeviceService.CommandType.ReadGoogleCloudEnv, out var GoogleEnv);
 
-            if (x)
+            if (readSuccess)
             {
                 // Only the first byte of the reply carries the environment code: 1 is Development,
                 // 2 is Staging, 3 is Production.
@@ -302,11 +302,11 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
 
         private void ValidateCcuCommissioningCompatibility()
         {
-            var x = DeviceService.ReadDataRaw(_deviceConnectionViewModel.Device,
+            var readSuccess = DeviceService.ReadDataRaw(_deviceConnectionViewModel.Device,
             DeviceService.CommandType.ReadProtocolVersionCommissioning, out var CommissioningVersion);
 
             var wifi = new Get_Wifi_Config();
-            if (x)
+            if (readSuccess)
             {
                 //validate that the carts protocol version matches the tools version
                 if (CommissioningVersion[0] == CCU_PROTOCOL_VERSION_3_COMMISSIONING || CommissioningVersion[0] == CCU_PROTOCOL_VERSION_2_COMMISSIONING || CommissioningVersion[0] == CCU_PROTOCOL_VERSION_4_COMMISSIONING)
@@ -419,11 +419,11 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
             if (result && _wlanViewModel.WiFiModuleConfig)
             {
                 string readResult = null;
-                var x = DeviceService.ReadData(_deviceConnectionViewModel.Device,
+                var readSuccess = DeviceService.ReadData(_deviceConnectionViewModel.Device,
                                                                     DeviceService.CommandType.ReadAssociationCode,
                                                                     ref readResult);
 
-                if (x)
+                if (readSuccess)
                 {
                     AssociationCodeState = StateEnum.Success;
                     AssociationCode = readResult;

@@ -82,7 +82,7 @@ namespace Jaldalix.CarefitPro.Common.Services
             // of the first pair is connected.
             var devices = DeviceList.Local.GetHidDevices(6932, 1721);
 
-            var devices_a = DeviceList.Local.GetHidDevices(8137, 162);
+            var fallbackDevices = DeviceList.Local.GetHidDevices(8137, 162);
             
             // When several matching devices are connected, the first one the HID list returns is
             // used.
@@ -90,9 +90,9 @@ namespace Jaldalix.CarefitPro.Common.Services
             {
                 return devices.FirstOrDefault();
             }
-            else if (devices_a.FirstOrDefault() != null)
+            else if (fallbackDevices.FirstOrDefault() != null)
             {
-                return devices_a.FirstOrDefault();
+                return fallbackDevices.FirstOrDefault();
             }
             else
             {

@@ -19,45 +19,45 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
         /// </summary>
         public List<WifiTypeModel> AddWifiToList(int ccu_version)
         {
-            List<string> wifi_output = new List<string>();
-            List<WifiTypeModel> wifi_input = new List<WifiTypeModel>();
+            List<string> wifi_types = new List<string>();
+            List<WifiTypeModel> wifi_models = new List<WifiTypeModel>();
 
            
             if (ccu_version == 2)
             {
-                wifi_output.Add("WPA2 PSK");
+                wifi_types.Add("WPA2 PSK");
             }
             else if (ccu_version == 3)
             {
-                wifi_output.Add("Wi-Fi Disabled");
-                wifi_output.Add("WPA2 PSK");
+                wifi_types.Add("Wi-Fi Disabled");
+                wifi_types.Add("WPA2 PSK");
             }
             else if (ccu_version == 4)
             {
-                wifi_output.Add("Wi-Fi Disabled");
-                wifi_output.Add("WPA2 PSK");
-                wifi_output.Add("WPA2 ENT MSCHAP");
+                wifi_types.Add("Wi-Fi Disabled");
+                wifi_types.Add("WPA2 PSK");
+                wifi_types.Add("WPA2 ENT MSCHAP");
             }
             else
             {
-                wifi_output.Clear();
+                wifi_types.Clear();
             }
 
             // Each option string is wrapped in its own model object so the list can be bound by
             // property name.
-            for (int i = 0; i < wifi_output.Count; i++)
+            for (int i = 0; i < wifi_types.Count; i++)
             {
-                wifi_input.Add(GetWifiSelection(i, wifi_output));
+                wifi_models.Add(GetWifiSelection(i, wifi_types));
             }
 
-            return wifi_input;
+            return wifi_models;
         }
 
-        private WifiTypeModel GetWifiSelection(int id, List<string> wifi_output)
+        private WifiTypeModel GetWifiSelection(int id, List<string> wifi_types)
         {
             return new WifiTypeModel()
             {
-                WifiType = wifi_output[id]
+                WifiType = wifi_types[id]
             };
         }
     }

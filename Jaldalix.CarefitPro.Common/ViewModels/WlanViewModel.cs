@@ -48,8 +48,8 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
         private ObservableCollection<string> _wiFiList;
         //----------------------------------------------------------------------
         //Wifi Config 
-        private bool _WiFiModueEnabled = true;
-        private bool _WiFiModueConfigSupported = true;
+        private bool _WiFiModuleEnabled = true;
+        private bool _WiFiModuleConfigSupported = true;
         private bool _CcuFirmwareCompatible = true;
         private string _sSID;
         private string _password;
@@ -285,11 +285,11 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
 
         public bool WiFiModuleConfig
         {
-            get { return _WiFiModueEnabled; }
+            get { return _WiFiModuleEnabled; }
             set
             {
                 Logger.Info("WiFi Module Config = '" + value + "'");
-                _WiFiModueEnabled = value;
+                _WiFiModuleEnabled = value;
                 RaisePropertyChanged(() => WiFiModuleConfig);
                 // Switching the module on or off always wipes every credential field before the
                 // widget states are set below.
@@ -318,11 +318,11 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
 
         public bool WiFiModuleConfigSupported
         {
-            get { return _WiFiModueConfigSupported; }
+            get { return _WiFiModuleConfigSupported; }
             set
             {
                 Logger.Info("WiFi Module Config Supported = '" + value + "'");
-                _WiFiModueConfigSupported = value;
+                _WiFiModuleConfigSupported = value;
                 RaisePropertyChanged(() => WiFiModuleConfigSupported);
             }
         }
@@ -493,7 +493,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
         /// User selected service type 
         /// </summary>
 
-        private BindableCollection<WifiTypeModel> _securityType;
+        private BindableCollection<WifiTypeModel> _wifiOptions;
         public WifiTypeModel SelectedWifiType
         {
             get { return _selectedWifiType; }
@@ -623,10 +623,10 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
 
         public BindableCollection<WifiTypeModel> WifiOptions
         {
-            get { return _securityType; }
+            get { return _wifiOptions; }
             set
             {
-                _securityType = value;
+                _wifiOptions = value;
                 RaisePropertyChanged(() => WifiOptions);
             }
         }
