@@ -191,7 +191,6 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
                         WifiStatusDetails = "Device not connected to Wi-Fi";
                         WifiStatus = WifiStatusDetails;
                         _logger.Info($"Read Wi-Fi Status {WifiStatusDetails}");
-                        var selectedType = _wlanViewModel.SelectedWifiType;
                         _wifiStatusState = StateEnum.Failure;
                         RaisePropertyChanged(() => WifiStatusState);
                         return false;
@@ -404,10 +403,9 @@ namespace Jaldalix.CarefitPro.Commissioning.UI.ViewModels
             eulaHidden = true;
 
             // This compares the WifiType text. It throws if nothing is selected.
-            if (_wlanViewModel.SelectedWifiType.WifiType.ToString().Equals("Wi-Fi Disabled"))
+            if (_wlanViewModel.SelectedWifiType.WifiType.Equals("Wi-Fi Disabled"))
             {
-                String WifiStatusDetails = "Device not connected to Wi-Fi";
-                WifiStatus = WifiStatusDetails;
+                WifiStatus = "Device not connected to Wi-Fi";
                 _wifiStatusState = StateEnum.Failure;
                 RaisePropertyChanged(() => WifiStatusState);
             }

@@ -90,7 +90,7 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
 
                     string msgCaption = "ALERT...!!  Jaldalix Badge Reader Agent Active...!!";
                     string msgText = "\n\nPlease shutdown the Jaldalix Badge Reader Agent, and restart this Tool. \n\n\n\nClick OK to Exit this Tool.\n\n";
-                    MessageBoxResult result = MessageBox.Show(msgText, msgCaption);
+                    MessageBox.Show(msgText, msgCaption);
                     Logger.Error("Exiting application.");
                     // Exits the whole process right after the dialog is closed; nothing after this
                     // runs, and OnExit is not called, so the instance mutex is left to the OS.

@@ -505,8 +505,8 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
                     // Only this field is assigned, so no SecurityTypeString change notification is
                     // raised. On a null selection the previous string is kept, and it is still
                     // null before the first selection, so none of the checks below match.
-                    _securityTypeString = _selectedWifiType.WifiType.ToString();
-                    Logger.Info("WiFi Type = '" + _selectedWifiType.WifiType.ToString() + "'");
+                    _securityTypeString = _selectedWifiType.WifiType;
+                    Logger.Info("WiFi Type = '" + _selectedWifiType.WifiType + "'");
                 }
                 else
                 {
