@@ -49,8 +49,8 @@ namespace Jaldalix.CarefitPro.Common.Services
         /// The explicit layout is 64 bytes: report id, command, 16-bit length split into low and
         /// high bytes, then 60 data bytes.
         /// </summary>
-        [StructLayout(LayoutKind.Explicit, Size = MaxFrameDataLength + 4)]
-        private struct Frame
+        [StructLayout(LayoutKind.Explicit, Size = MaxFrameDataLength + DataOffset)]
+        private unsafe struct Frame
         {
             [FieldOffset(0)]
             public byte ReportId;
@@ -60,20 +60,8 @@ namespace Jaldalix.CarefitPro.Common.Services
             public byte LengthLSB;
             [FieldOffset(3)]
             public byte LengthMSB;
-            [FieldOffset(4)]
-            public DataBuffer Data;
-
-            /// <summary>
-            /// The fixed size reserves 60 bytes even though only one field is declared;
-            /// Marshal.SizeOf therefore reports 60 for the buffer.
-            /// </summary>
-            [StructLayout(LayoutKind.Sequential, Size = MaxFrameDataLength)]
-            [System.Runtime.CompilerServices.UnsafeValueType]
-
-            public struct DataBuffer
-            {
-                public byte FixedElementField;
-            }
+            [FieldOffset(DataOffset)]
+            public fixed byte Data[MaxFrameDataLength];
         }
 
         public HidDevice GetDevice()
