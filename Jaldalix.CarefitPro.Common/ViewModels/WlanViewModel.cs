@@ -489,11 +489,11 @@ namespace Jaldalix.CarefitPro.Common.ViewModels
         }
 
         private WifiTypeModel _selectedWifiType;
+
+        private BindableCollection<WifiTypeModel> _wifiOptions;
         /// <summary>
         /// User selected service type 
         /// </summary>
-
-        private BindableCollection<WifiTypeModel> _wifiOptions;
         public WifiTypeModel SelectedWifiType
         {
             get { return _selectedWifiType; }
